@@ -1,0 +1,26 @@
+using System;
+using System.Web;
+using System.Xml.Serialization;
+using Melnotro.DxpAppServer.TasksService.Classes.DTO;
+using Melnotro.DxpAppServer.TasksService.Classes.DTO.Rules;
+using Melnotro.NetConfiguration.Classes;
+
+namespace Melnotro.DxpAppServer.TasksService {
+	/// <summary>
+	/// Sets up logging once per application domain, before any web method runs.
+	/// </summary>
+	public class Global : HttpApplication {
+		
+		protected void Application_Start() {
+			// Must run before the first log call, or the "Service started" line would have no
+			// configured target.
+			NLogHelper.ConfigurateLogger("TasksService");
+			NLogHelper.Info("Service started");
+		}
+
+		protected void Application_End(object sender, EventArgs e) {
+
+			NLogHelper.Info("Service stopped");
+		}
+	}
+}
