@@ -1,5 +1,7 @@
 using System;
 using System.Web;
+using System.Web.Http;
+using Melnotro.DxpAppServer.TasksService.App_Start;
 using System.Xml.Serialization;
 using Melnotro.DxpAppServer.TasksService.Classes.DTO;
 using Melnotro.DxpAppServer.TasksService.Classes.DTO.Rules;
@@ -15,6 +17,7 @@ namespace Melnotro.DxpAppServer.TasksService {
 			// Must run before the first log call, or the "Service started" line would have no
 			// configured target.
 			NLogHelper.ConfigurateLogger("TasksService");
+			GlobalConfiguration.Configure(WebApiConfig.Register);
 			NLogHelper.Info("Service started");
 		}
 

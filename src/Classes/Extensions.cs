@@ -76,7 +76,7 @@ namespace Melnotro.DxpAppServer.TasksService.Classes
 		/// </summary>
 		/// <param name="value">элемент перечисления</param>
 		/// <returns>описание (если есть), иначе - строковое представление элемента</returns>
-		public static string GetEnumDescription(Enum value)
+		public static string GetEnumDescription(this Enum value)
 		{
 			// The enum value is found as a field by its name.
 			var fi = value.GetType().GetField(value.ToString());

@@ -116,7 +116,7 @@ namespace Melnotro.DxpAppServer.TasksService.Classes
                 }
 
                 var strategy = GetCustomStrategy(context, (TaskType)task.TaskType);
-                task.TaskState = (int)TaskState.Cancelled;
+                task.TaskState = (int)TaskStateType.Cancelled;
 
                 AddStream(context, task.Guid, "task cancelled", message);
                 strategy.PushEdsEventCancel(task, message);
@@ -148,7 +148,7 @@ namespace Melnotro.DxpAppServer.TasksService.Classes
                 {
                     task.CompletedByGuid = _user.UserId;
                     strategy.SetCompleteState(task.Guid);
-                    task.TaskState = (int)TaskState.Completed;
+                    task.TaskState = (int)TaskStateType.Approved;
 
                     AddStream(context, task.Guid, "task approved and completed", message);
                     strategy.PushEdsEventComplete(task, message);
@@ -174,14 +174,14 @@ namespace Melnotro.DxpAppServer.TasksService.Classes
                     {
                         task.CompletedByGuid = _user.UserId;
                         strategy.SetCompleteState(task.Guid);
-                        task.TaskState = (int)TaskState.Completed;
+                        task.TaskState = (int)TaskStateType.Approved;
 
                         AddStream(context, task.Guid, "task approved and completed", message);
                         strategy.PushEdsEventComplete(task, message);
                     }
                     else
                     {
-                        task.TaskState = (int)TaskState.Active;
+                        task.TaskState = (int)TaskStateType.Awaiting;
 
                         AddStream(context, task.Guid,
                             string.Format("task approved and assigned to next approval group {0}", newGroup.Hrid), message);
@@ -223,7 +223,7 @@ namespace Melnotro.DxpAppServer.TasksService.Classes
                 var strategy = GetCustomStrategy(context, (TaskType)task.TaskType);
                 if (!string.IsNullOrEmpty(task.AssigneeUserGuid) || !string.IsNullOrEmpty(task.AssigneeGroupGuid))
                 {
-                    task.TaskState = (int)TaskState.Rejected;
+                    task.TaskState = (int)TaskStateType.Rejected;
                     strategy.PushEdsEventReject(task, message);
                 }
                 else if (!string.IsNullOrEmpty(task.AssigneeRuleGroupGuid))
@@ -232,7 +232,7 @@ namespace Melnotro.DxpAppServer.TasksService.Classes
                     if (currentGroup == null) throw new Exception("Current Assignment Rule Group not found");
                     var newGroup = context.TblTaskAssignmentRuleGroups.Where(m => m.AssignmentRuleGuid == currentGroup.AssignmentRuleGuid && m.Sorting < currentGroup.Sorting).OrderBy(m => m.Sorting).FirstOrDefault();
 
-                    task.TaskState = (int)TaskState.Rejected;
+                    task.TaskState = (int)TaskStateType.Rejected;
                     strategy.PushEdsEventReject(task, message);
                 }
                 else
@@ -426,6 +426,19 @@ namespace Melnotro.DxpAppServer.TasksService.Classes
 
                 return retVal.ToArray();
             }
+        }
+
+        /// <summary>
+        /// Begins an upload: creates the empty file that UploadPartialFile appends to and returns
+        /// the new file id.
+        /// </summary>
+        public string BeginAddAttachment(string fileName)
+        {
+            var fileId = Guid.NewGuid().ToString().ToUpper();
+            var tempStorageRoot = TasksUtils.GetTempStorageRoot();
+            System.IO.Directory.CreateDirectory(tempStorageRoot);
+            System.IO.File.Create(System.IO.Path.Combine(tempStorageRoot, string.Format("{0}{1}.attach", fileId, System.IO.Path.GetFileName(fileName)))).Dispose();
+            return fileId;
         }
 
         private static IEnumerable<string> GetGroups(IDSAssets groups)

@@ -1,4 +1,5 @@
 using Melnotro.DxpAppServer.TasksService.Classes.DTO;
+using Melnotro.DxpAppServer.TasksService.Classes.DTO.Enums;
 using Melnotro.DxpAppServer.TasksService.Data;
 using Melnotro.NetConfiguration.Classes;
 using Melnotro.Sdk.DxpAppServer;

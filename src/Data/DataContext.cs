@@ -38,6 +38,9 @@ namespace Melnotro.DxpAppServer.TasksService.Data
         public DbSet<TblAluItem> TblAluItems { get; set; }
         public DbSet<TblAluItemRevision> TblAluItemRevisions { get; set; }
         public DbSet<TblAluLifeCycleStateTransition> TblAluLifeCycleStateTransitions { get; set; }
+
+        public DbSet<TblTaskState> TblTaskStates { get; set; }
+        public DbSet<TblTaskAttach> TblTaskAttachments { get; set; }
         #endregion Table definitions
 
         /// <summary>
@@ -54,6 +57,8 @@ namespace Melnotro.DxpAppServer.TasksService.Data
             // after TblTaskMap so the base task mapping exists.
             modelBuilder.Configurations.Add(new TblTaskLifecycleRequestMap());
             modelBuilder.Configurations.Add(new TblTaskStreamMap());
+            modelBuilder.Configurations.Add(new Mapping.TblTaskStatesMap());
+            modelBuilder.Configurations.Add(new Mapping.TblTaskAttachMap());
 
             // task assignment rules
             modelBuilder.Configurations.Add(new TblTaskAssignmentRuleMap());

@@ -4,13 +4,7 @@ using Melnotro.DxpAppServer.TasksService.Classes.DTO;
 using Melnotro.DxpAppServer.TasksService.Classes.DTO.Enums;
 
 namespace Melnotro.DxpAppServer.TasksService.Data {
-	public class TblTaskStream {
-
-		public string Guid { get; set; }
-
-		public string TaskGuid { get; set; }
-
-		public string CreatedByGuid { get; set; }
+	public partial class TblTaskStream {
 
 		/// <summary>
 		/// Navigation to the user who created the entry, loaded through the CreatedByGuid key
@@ -18,14 +12,6 @@ namespace Melnotro.DxpAppServer.TasksService.Data {
 		/// </summary>
 		[ForeignKey("CreatedByGuid")]
 		public virtual TblIdsUser CreatedByUser { get; set; }
-
-		public string LastModifiedByGuid { get; set; }
-
-		public DateTime CreatedAt { get; set; }
-
-		public DateTime LastModifiedAt { get; set; }
-
-		public string Text { get; set; }
 
 	}
 

@@ -7,7 +7,7 @@ namespace Melnotro.DxpAppServer.TasksService.Data
     /// Each row is one history entry for a task, linked by TaskGuid and holding up to 8000
     /// characters of text.
     /// </summary>
-    public class TblTaskStream
+    public partial class TblTaskStream
     {
         #region Persistent Properties
         public string Guid { get; set; }   // varchar(36)

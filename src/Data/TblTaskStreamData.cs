@@ -13,6 +13,7 @@ namespace Melnotro.DxpAppServer.TasksService.Data
 		public string Guid { get; set; }
         public string StreamGuid { get; set; }
         public int DataType { get; set; }
+        public string DataName { get; set; }
 		public string DataBefore { get; set; }
 		public string DataAfter { get; set; }
 

@@ -5,7 +5,6 @@ using System.Linq;
 using Melnotro.DxpAppServer.TasksService.Classes.DTO;
 using Melnotro.DxpAppServer.TasksService.Classes.DTO.Enums;
 using Melnotro.DxpAppServer.TasksService.Classes.DTO.Rules;
-using Melnotro.DxpAppServer.TasksService.Classes.DTO.TaskCreationProperties;
 using Melnotro.DxpAppServer.TasksService.Classes.DTO.TaskUserPossibleActions;
 using Melnotro.DxpAppServer.TasksService.Data;
 using Melnotro.Sdk.DxpAppServer;
@@ -161,7 +160,7 @@ namespace Melnotro.DxpAppServer.TasksService.Classes.CustomStrategies
             return assignee;
         }
 
-        protected IQueryable<T> SearchTasks<T>(ref TaskSearchParams searchParams, string taskGuid) where T : TblTask
+        protected IQueryable<T> SearchTasks<T>(ref TaskSearchParams searchParams, string taskGuid = null) where T : TblTask
         {
             IQueryable<T> linqTaskQuery = Context.TblTasks.OfType<T>()
                 .Include(m => m.CreatedByUser)

@@ -123,7 +123,7 @@ namespace Melnotro.DxpAppServer.TasksService.Classes.CustomStrategies
                     new TaskAssignmentRuleSearchApplience
                     {
                         AttrName = "TaskType",
-                        AttrValues = new List<string> {((int) TaskType.LifecycleRequest).ToString(CultureInfo.InvariantCulture)}
+                        AttrValues = new List<string> {((int) TaskType.LyfeCycleChangeRequest).ToString(CultureInfo.InvariantCulture)}
                     }
                 };
 
@@ -253,7 +253,7 @@ namespace Melnotro.DxpAppServer.TasksService.Classes.CustomStrategies
                 tasks.AddRange(Context.TblTasks.OfType<TblTaskLifeCycleRequest>().Include(m => m.AssigneeRuleGroup)
                     .Include(m => m.AssigneeRuleGroup.Data)
                     .Include(m => m.ItemRevision)
-                    .Where(linqTaskItem => linqTaskItem.TaskType == (int)TaskType.LifecycleRequest && linqTaskItem.TaskState == (int)TaskStateType.Active && tempGuids.Contains(linqTaskItem.ObjectGuid)).ToList());
+                    .Where(linqTaskItem => linqTaskItem.TaskType == (int)TaskType.LyfeCycleChangeRequest && linqTaskItem.TaskState == (int)TaskStateType.Awaiting && tempGuids.Contains(linqTaskItem.ObjectGuid)).ToList());
             }
 
             foreach (var task in tasks)
@@ -302,7 +302,7 @@ namespace Melnotro.DxpAppServer.TasksService.Classes.CustomStrategies
                 new TaskAssignmentRuleSearchApplience
                 {
                     AttrName = "TaskType",
-                    AttrValues = new List<string> {((int) TaskType.LifecycleRequest).ToString(CultureInfo.InvariantCulture)}
+                    AttrValues = new List<string> {((int) TaskType.LyfeCycleChangeRequest).ToString(CultureInfo.InvariantCulture)}
                 }
             };
 
@@ -719,14 +719,14 @@ namespace Melnotro.DxpAppServer.TasksService.Classes.CustomStrategies
             var result = new List<TaskUserActionType>();
             const string assignmentGroupSupergurusGuid = "36a485a4-5620-4a58-889a-89a8b94b7793";
 
-            if (task.TaskState == (int)TaskStateType.Complete)
+            if (task.TaskState == (int)TaskStateType.Approved)
             {
                 if (User.IsInGroup(assignmentGroupSupergurusGuid))
                 {
                     result.Add(TaskUserActionType.DeleteTask);
                 }
             }
-            else if (task.TaskState == (int)TaskStateType.Active)
+            else if (task.TaskState == (int)TaskStateType.Awaiting)
             {
                 if (task.ItemRevision == null)
                 {
@@ -751,14 +751,14 @@ namespace Melnotro.DxpAppServer.TasksService.Classes.CustomStrategies
                     }
                 }
             }
-            else if (task.TaskState == (int)TaskStateType.Cancel)
+            else if (task.TaskState == (int)TaskStateType.Cancelled)
             {
                 if (User.IsInGroup(assignmentGroupSupergurusGuid))
                 {
                     result.Add(TaskUserActionType.DeleteTask);
                 }
             }
-            else if (task.TaskState == (int)TaskStateType.Deleted)
+            else if (task.TaskState == (int)TaskStateType.Rejected)
             {
                 if (User.IsInGroup(assignmentGroupSupergurusGuid))
                 {

@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="TasksService.asmx.cs" Class="Melnotro.DxpAppServer.TasksService.TasksService" %>
