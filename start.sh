@@ -55,6 +55,7 @@ build() {
     dotnet build "$ROOT/src/TasksService.csproj" -nologo -v q "$@"
 }
 
+# Extra fastcgi-mono-server4 applications (",/path/:folder/") as the argument.
 host_start() {
     host_stop
     mkdir -p "$RUN/nginx"
@@ -82,7 +83,7 @@ http {
     }
 }
 CONF
-    fastcgi-mono-server4 /applications=/:"$ROOT/src/" /socket=tcp:127.0.0.1:"$FCGI_PORT" > "$RUN/fastcgi.log" 2>&1 &
+    fastcgi-mono-server4 /applications=/:"$ROOT/src/${1:-}" /socket=tcp:127.0.0.1:"$FCGI_PORT" > "$RUN/fastcgi.log" 2>&1 &
     echo $! > "$RUN/fastcgi.pid"
     nginx -c "$RUN/nginx.conf" -p "$RUN" -g "daemon on;"
     for _ in $(seq 1 120); do
