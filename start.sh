@@ -10,6 +10,11 @@ PORT=${PORT:-8080}
 FCGI_PORT=${FCGI_PORT:-9001}
 PG_PORT=54329   # the port of the connection string in src/Web.config and the tests' App.config
 PG_BIN=/usr/lib/postgresql/15/bin
+# PostgreSQL runs as the user postgres, who must reach its folder: .run/pg, or /tmp where he cannot.
+PG_DIR=$RUN/pg
+if [ "$(id -u)" = 0 ] && ! su postgres -s /bin/bash -c "test -x '$ROOT'" 2>/dev/null; then
+    PG_DIR=/tmp/tasksservice-pg
+fi
 export MONO_IOMAP=all
 
 install_missing() {
@@ -36,11 +41,11 @@ psql_file() {
 # A new cluster each time, with the schema and the vault stand-in's SQL; extra SQL files as arguments.
 db_start() {
     db_stop
-    rm -rf "$RUN/pg"
-    mkdir -p "$RUN/pg"
-    [ "$(id -u)" = 0 ] && chown postgres "$RUN/pg" && chmod o+x "$RUN"
-    as_postgres "'$PG_BIN/initdb' -D '$RUN/pg/data' -U postgres --auth=trust -E UTF8 >/dev/null"
-    as_postgres "'$PG_BIN/pg_ctl' -D '$RUN/pg/data' -l '$RUN/pg/log' -w -o \"-p $PG_PORT -k '$RUN/pg' -c listen_addresses=127.0.0.1\" start >/dev/null"
+    rm -rf "$PG_DIR"
+    mkdir -p "$RUN" "$PG_DIR"
+    [ "$(id -u)" = 0 ] && chown postgres "$PG_DIR" && chmod o+x "$RUN"
+    as_postgres "'$PG_BIN/initdb' -D '$PG_DIR/data' -U postgres --auth=trust -E UTF8 >/dev/null"
+    as_postgres "'$PG_BIN/pg_ctl' -D '$PG_DIR/data' -l '$PG_DIR/log' -w -o \"-p $PG_PORT -k '$PG_DIR' -c listen_addresses=127.0.0.1\" start >/dev/null"
     psql -q -h 127.0.0.1 -p "$PG_PORT" -U postgres -c "CREATE ROLE tasks LOGIN" -c "CREATE DATABASE tasks OWNER tasks" >/dev/null
     for file in "$ROOT/src/Data/Schema.sql" "$ROOT/stubs/vault.sql" "$@"; do
         psql_file "$file"
@@ -48,7 +53,7 @@ db_start() {
 }
 
 db_stop() {
-    [ -f "$RUN/pg/data/postmaster.pid" ] && as_postgres "'$PG_BIN/pg_ctl' -D '$RUN/pg/data' -m fast stop >/dev/null" || true
+    [ -f "$PG_DIR/data/postmaster.pid" ] && as_postgres "'$PG_BIN/pg_ctl' -D '$PG_DIR/data' -m fast stop >/dev/null" || true
 }
 
 build() {
