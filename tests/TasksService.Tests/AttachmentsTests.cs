@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Threading.Tasks;
 using Xunit;
 using static TasksService.Tests.TestDatabase;
 
@@ -14,8 +15,8 @@ namespace TasksService.Tests
     [Collection("database")]
     public class AttachmentsTests
     {
-        private static readonly string Url = Environment.GetEnvironmentVariable("TASKS_URL") ?? "http://127.0.0.1:8080";
-        private static readonly HttpClient Client = new HttpClient();
+        internal static readonly string Url = Environment.GetEnvironmentVariable("TASKS_URL") ?? "http://127.0.0.1:8080";
+        internal static readonly HttpClient Client = new HttpClient();
 
         private static string WebRoot
         {
@@ -31,15 +32,15 @@ namespace TasksService.Tests
             }
         }
 
-        private static HttpResponseMessage BeginUpload(string sessionId, string application = "") =>
+        private static Task<HttpResponseMessage> BeginUpload(string sessionId, string application = "") =>
             Client.PostAsync(Url + application + "/api/attachments/beginupload", new FormUrlEncodedContent(new[]
             {
                 new System.Collections.Generic.KeyValuePair<string, string>("sessionId", sessionId),
                 new System.Collections.Generic.KeyValuePair<string, string>("fileName", "report.pdf")
-            })).Result;
+            }));
 
-        private static HttpResponseMessage Download(string sessionId, string id) =>
-            Client.GetAsync($"{Url}/api/attachments/download?sessionId={sessionId}&id={id}").Result;
+        private static Task<HttpResponseMessage> Download(string sessionId, string id) =>
+            Client.GetAsync($"{Url}/api/attachments/download?sessionId={sessionId}&id={id}");
 
         /// <summary>A TASK_ATTACH row named fileName, and its file unless the content is null.</summary>
         private static string Attachment(string fileName, string content)
@@ -57,51 +58,51 @@ namespace TasksService.Tests
         }
 
         [Fact]
-        public void BeginUpload_CreatesTheEmptyUploadFileAndReturnsItsId()
+        public async Task BeginUpload_CreatesTheEmptyUploadFileAndReturnsItsId()
         {
-            var response = BeginUpload(Requester);
+            var response = await BeginUpload(Requester);
 
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            var id = response.Content.ReadAsStringAsync().Result.Trim('"');
+            var id = (await response.Content.ReadAsStringAsync()).Trim('"');
             Assert.Equal(id.ToUpper(), Guid.Parse(id).ToString().ToUpper());
             Assert.Equal(0, new FileInfo(Path.Combine(WebRoot, "Uploads", id + "report.pdf.attach")).Length);
         }
 
         [Fact]
-        public void BeginUpload_RefusesAnUnknownSessionAndSlaveMode()
+        public async Task BeginUpload_RefusesAnUnknownSessionAndSlaveMode()
         {
-            var response = BeginUpload(NewGuid());
+            var response = await BeginUpload(NewGuid());
             Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
-            Assert.Equal("\"Invalid or expired Session.\"", response.Content.ReadAsStringAsync().Result);
+            Assert.Equal("\"Invalid or expired Session.\"", await response.Content.ReadAsStringAsync());
 
             // test.sh hosts the same build at /slave/ with the setting SlaveMode on.
-            response = BeginUpload(Requester, "/slave");
+            response = await BeginUpload(Requester, "/slave");
 
             Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
-            Assert.Equal("\"Vault works in slave (read only) mode. Operation not allowed.\"", response.Content.ReadAsStringAsync().Result);
+            Assert.Equal("\"Vault works in slave (read only) mode. Operation not allowed.\"", await response.Content.ReadAsStringAsync());
         }
 
         [Fact]
-        public void Download_SendsTheFileWithItsTypeAndName()
+        public async Task Download_SendsTheFileWithItsTypeAndName()
         {
             var id = Attachment("photo.PNG", "picture");
 
-            var response = Download(Requester, id);
+            var response = await Download(Requester, id);
 
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            Assert.Equal("picture", response.Content.ReadAsStringAsync().Result);
+            Assert.Equal("picture", await response.Content.ReadAsStringAsync());
             Assert.Equal("image/png", response.Content.Headers.ContentType.MediaType);
             Assert.Equal("attachment", response.Content.Headers.ContentDisposition.DispositionType);
             Assert.Equal("photo.PNG", response.Content.Headers.ContentDisposition.FileName);
-            Assert.Equal("application/octet-stream", Download(Requester, Attachment("notes.txt", "text")).Content.Headers.ContentType.MediaType);
+            Assert.Equal("application/octet-stream", (await Download(Requester, Attachment("notes.txt", "text"))).Content.Headers.ContentType.MediaType);
         }
 
         [Fact]
-        public void Download_RefusesAnEmptySessionAndFindsNoUnknownRowOrMissingFile()
+        public async Task Download_RefusesAnEmptySessionAndFindsNoUnknownRowOrMissingFile()
         {
-            Assert.Equal(HttpStatusCode.Forbidden, Download("", Attachment("a.jpg", "x")).StatusCode);
-            Assert.Equal(HttpStatusCode.NotFound, Download(Requester, NewGuid()).StatusCode);
-            Assert.Equal(HttpStatusCode.NotFound, Download(Requester, Attachment("gone.jpg", null)).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await Download("", Attachment("a.jpg", "x"))).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await Download(Requester, NewGuid())).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await Download(Requester, Attachment("gone.jpg", null))).StatusCode);
         }
     }
 }
