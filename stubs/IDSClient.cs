@@ -15,10 +15,7 @@ namespace Melnotro.Sdk.DxpAppServer
 
         public IDSClient(string url)
         {
-            Url = url;
         }
-
-        public string Url { get; }
 
         public string SessionID { get; set; }
 

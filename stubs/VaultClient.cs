@@ -15,10 +15,7 @@ namespace Melnotro.Sdk.DxpAppServer
     {
         public VaultClient(string url)
         {
-            Url = url;
         }
-
-        public string Url { get; }
 
         public string SessionID { get; set; }
 
