@@ -335,7 +335,7 @@ namespace Melnotro.DxpAppServer.TasksService.Classes
             {
                 foreach (var rule in rules)
                 {
-                    UpdateAssignmentRule(rule);
+                    LocalUpdateAssignmentRule(context, rule);
                 }
 
                 context.SaveChanges();

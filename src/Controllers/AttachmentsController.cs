@@ -9,6 +9,7 @@ using System.Web.Http;
 using Melnotro.DxpAppServer.TasksService.Classes;
 using Melnotro.DxpAppServer.TasksService.Data;
 using Melnotro.NetConfiguration.Classes;
+using Melnotro.Sdk.DxpAppServer;
 using Melnotro.VaultCommon;
 
 namespace Melnotro.DxpAppServer.TasksService.Controllers
@@ -20,7 +21,7 @@ namespace Melnotro.DxpAppServer.TasksService.Controllers
         {
             try
             {
-                if (string.IsNullOrEmpty(sessionId))
+                if (string.IsNullOrEmpty(sessionId) || new IDSClient(AppsServerConfigWrapper.Instance.IndetityServiceUrl).ValidateSession(sessionId, string.Empty) == null)
                     return this.Request.CreateResponse(HttpStatusCode.Forbidden);
 
                 string path, fileName;
@@ -82,14 +83,16 @@ namespace Melnotro.DxpAppServer.TasksService.Controllers
             if (context.Request.Files.Count != 1)
                 throw new HttpRequestValidationException("Attempt to upload chunked file containing more than one fragment per request");
             var inputStream = context.Request.Files[0].InputStream;
-            var fileId = context.Request.Form["fileId"];
+            var fileId = Path.GetFileName(context.Request.Form["fileId"]);
             var filename = Path.GetFileName(context.Request.Files[0].FileName);
             var sessionId = context.Request.Form["sessionId"];
+            new TaskManager(sessionId);
 
             var tempStorageRoot = TasksUtils.GetTempStorageRoot();
 
             var path = Path.Combine(tempStorageRoot, string.Format("{0}{1}.attach", fileId, filename));
 
+            long? length = null;
             try
             {
                 if (!File.Exists(path))
@@ -97,6 +100,7 @@ namespace Melnotro.DxpAppServer.TasksService.Controllers
 
                 using (var fs = new FileStream(path, FileMode.Append, FileAccess.Write))
                 {
+                    length = fs.Length;
                     var buffer = new byte[1024];
 
                     var l = inputStream.Read(buffer, 0, 1024);
@@ -111,11 +115,14 @@ namespace Melnotro.DxpAppServer.TasksService.Controllers
             }
             catch (IOException)
             {
-                //try again after 1 sec
+                //try again after 1 sec with the whole chunk, dropping what the failed try wrote
                 System.Threading.Thread.Sleep(1000);
+                inputStream.Position = 0;
 
-                using (var fs = new FileStream(path, FileMode.Append, FileAccess.Write))
+                using (var fs = new FileStream(path, FileMode.Open, FileAccess.Write))
                 {
+                    fs.SetLength(length ?? fs.Length);
+                    fs.Seek(0, SeekOrigin.End);
                     var buffer = new byte[1024];
 
                     var l = inputStream.Read(buffer, 0, 1024);

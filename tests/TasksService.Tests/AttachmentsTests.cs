@@ -98,9 +98,10 @@ namespace TasksService.Tests
         }
 
         [Fact]
-        public async Task Download_RefusesAnEmptySessionAndFindsNoUnknownRowOrMissingFile()
+        public async Task Download_RefusesAnEmptyOrUnknownSessionAndFindsNoUnknownRowOrMissingFile()
         {
             Assert.Equal(HttpStatusCode.Forbidden, (await Download("", Attachment("a.jpg", "x"))).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await Download(NewGuid(), Attachment("b.jpg", "x"))).StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, (await Download(Requester, NewGuid())).StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, (await Download(Requester, Attachment("gone.jpg", null))).StatusCode);
         }

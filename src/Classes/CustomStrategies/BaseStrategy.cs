@@ -55,7 +55,7 @@ namespace Melnotro.DxpAppServer.TasksService.Classes.CustomStrategies
         /// </summary>
         public static string GetAssignmentRulesGuidsByAppliencesSql(TaskAssignmentRuleSearchApplience[] appliences)
         {
-            var sql = "SELECT A.GUID FROM TASK_ASSIGNMENTRULE A ";
+            var sql = "SELECT DISTINCT A.GUID FROM TASK_ASSIGNMENTRULE A ";
 
             const string joinAppliencesFormat = "INNER JOIN TASK_ASSIGNMENTRULEAPPLIENCE P{0} ON A.GUID = P{0}.ASSIGNMENTRULEGUID";
             const string appliencesConditionFormat = "P{0}.ATTRNAME = '{1}' AND P{0}.ATTRVALUE {2}";
@@ -262,10 +262,15 @@ namespace Melnotro.DxpAppServer.TasksService.Classes.CustomStrategies
 
         private static string ParseAttrValues(List<string> attrValues)
         {
-            // One value gives "= 'x'"; two or more give "IN ('x','y')".
+            // One value gives "= 'x'"; two or more give "IN ('x','y')"; none gives "IN (NULL)",
+            // which matches no row.
             if (attrValues.Count == 1)
             {
                 return String.Format(" = '{0}'", EscapeSqlLiteral(attrValues[0]));
+            }
+            else if (attrValues.Count == 0)
+            {
+                return " IN (NULL)";
             }
             else
             {

@@ -19,22 +19,22 @@ namespace Melnotro.DxpAppServer.TasksService.Classes.CustomStrategies
 {
     public class LifecycleCompleteStrategy : BaseStrategy
     {
-        private static VaultClient VaultClient { get; set; }
+        private VaultClient VaultClient { get; set; }
 
         /// <summary>
         /// The full transition list is fetched at most once per strategy instance, on first use,
-        /// and then reused for every revision. It reads the static client set in Init, so Init must
-        /// run before first use.
+        /// and then reused for every revision. Init creates it over the instance's own client, so
+        /// Init must run before first use.
         /// </summary>
-        private readonly Lazy<VaultLifeCycleStateTransitionList> transitionList = new Lazy<VaultLifeCycleStateTransitionList>(() => VaultClient.GetLifeCycleStateTransitions(string.Empty));
+        private Lazy<VaultLifeCycleStateTransitionList> transitionList;
 
         public override void Init(string sessionId, IDSUser user, DataContext context)
         {
             base.Init(sessionId, user, context);
 
-            // The client is static, so the most recent Init call sets the session for all
-            // instances.
+            // Each instance has its own client, so its vault calls run with its own session.
             VaultClient = new VaultClient(AppsServerConfigWrapper.Instance.VaultServiceUrl) { SessionID = sessionId };
+            transitionList = new Lazy<VaultLifeCycleStateTransitionList>(() => VaultClient.GetLifeCycleStateTransitions(string.Empty));
         }
 
         public override void SetCompleteState(string taskGuid)

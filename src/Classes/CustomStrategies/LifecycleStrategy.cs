@@ -21,10 +21,9 @@ namespace Melnotro.DxpAppServer.TasksService.Classes.CustomStrategies
 		/// Later lookups in this instance read this cached list, so transitions added in the vault
 		/// meanwhile are not seen.
 		/// </summary>
-		private Lazy<VaultLifeCycleStateTransitionList> transitionList = new Lazy<VaultLifeCycleStateTransitionList>(
-			() => VaultClient.GetLifeCycleStateTransitions(string.Empty));
+		private Lazy<VaultLifeCycleStateTransitionList> transitionList;
 
-		private static VaultClient VaultClient { get; set; }
+		private VaultClient VaultClient { get; set; }
 
 		public override TaskType GetCurrentTaskType()
 		{
@@ -34,13 +33,15 @@ namespace Melnotro.DxpAppServer.TasksService.Classes.CustomStrategies
 		public override void Init(string sessionId, IDSUser user, DataContext context)
 		{
 			base.Init(sessionId, user, context);
-			// The vault client is rebuilt on every Init with the new session, and the lazy
+			// Each instance gets its own vault client with its own session, and the lazy
 			// transition list uses it on first access. Init must therefore run before any vault
 			// call.
 			VaultClient = new VaultClient(AppsServerConfigWrapper.Instance.VaultServiceUrl)
 			{
 				SessionID = sessionId
 			};
+			transitionList = new Lazy<VaultLifeCycleStateTransitionList>(
+				() => VaultClient.GetLifeCycleStateTransitions(string.Empty));
 		}
 
 		public override void SetCompleteState(string taskGuid)

@@ -641,9 +641,9 @@ namespace Melnotro.DxpAppServer.TasksService.Classes.CustomStrategies
 
             var userGroups = GetGroups(User.Groups).ToList();
 
-            // Otherwise the user must belong to the group whose id equals librariansRoleId
-            // exactly.
-            return userGroups.Contains(librariansRoleId);
+            // Otherwise the user must belong to one of the comma-separated librarian groups in
+            // librariansRoleId.
+            return librariansRoleId.Split(',').Intersect(userGroups).Any();
         }
     }
 }
