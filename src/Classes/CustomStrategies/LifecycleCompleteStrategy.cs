@@ -258,7 +258,7 @@ namespace Melnotro.DxpAppServer.TasksService.Classes.CustomStrategies
 
             foreach (var task in tasks)
             {
-                var userActions = GetPassibleUserActions(task);
+                var userActions = GetPossibleUserActions(task);
 
                 tasksPossibleActions.Add(new TaskUserPossibleActions()
                 {
@@ -634,7 +634,7 @@ namespace Melnotro.DxpAppServer.TasksService.Classes.CustomStrategies
                 FolderHrid = GetFolderHrid(task),
 
                 TransitionHrid = ParseTransitionMenuTextFormat(task),
-                UserActions = GetPassibleUserActions(task)
+                UserActions = GetPossibleUserActions(task)
             }).ToList();
             return taskList;
         }
@@ -714,7 +714,7 @@ namespace Melnotro.DxpAppServer.TasksService.Classes.CustomStrategies
         /// assignee who did not create the request may approve or reject it. An active task whose
         /// revision is gone can only be cancelled.
         /// </summary>
-        private TaskUserActionType[] GetPassibleUserActions(TblTaskLifeCycleRequest task)
+        private TaskUserActionType[] GetPossibleUserActions(TblTaskLifeCycleRequest task)
         {
             var result = new List<TaskUserActionType>();
             const string assignmentGroupSupergurusGuid = "36a485a4-5620-4a58-889a-89a8b94b7793";

@@ -115,7 +115,7 @@ namespace Melnotro.DxpAppServer.TasksService.Classes.CustomStrategies
 								FolderHrid = GetFolderHrid(finalQueryItem.revision),
 
 								TransitionHrid = ParseTransitionMenuTextFormat(finalQueryItem.task.Parameters, finalQueryItem.revision),
-								UserActions = GetPassibleUserActions(finalQueryItem.task)
+								UserActions = GetPossibleUserActions(finalQueryItem.task)
 							}).ToList();
 
 			return resQuery.Cast<TaskBase>().ToArray();
@@ -288,7 +288,7 @@ namespace Melnotro.DxpAppServer.TasksService.Classes.CustomStrategies
 
 			foreach (var task in tasks)
 			{
-				var actions = GetPassibleUserActions(task);
+				var actions = GetPossibleUserActions(task);
 				resActionsList.Add(new TaskUserPossibleActions
 				{
 					ObjectGUID = task.ObjectGuid,
@@ -644,7 +644,7 @@ namespace Melnotro.DxpAppServer.TasksService.Classes.CustomStrategies
 			return transition.MenuTextFormat.Replace("$RevisionId", revision == null ? "<Inaccessible revision>" : revision.RevisionId);
 		}
 
-		private TaskUserActionType[] GetPassibleUserActions(TblTask task)
+		private TaskUserActionType[] GetPossibleUserActions(TblTask task)
 		{
 			var actions = new List<TaskUserActionType>();
 
