@@ -709,19 +709,19 @@ namespace Melnotro.DxpAppServer.TasksService.Classes.CustomStrategies
         }
 
         /// <summary>
-        /// Actions depend on task state and the user. In the superuser group the user can always
-        /// delete tasks. On an active task the creator or a superuser may remind or cancel, and an
-        /// assignee who did not create the request may approve or reject it. An active task whose
-        /// revision is gone can only be cancelled.
+        /// Actions depend on task state and the user. In the administrators group the user can
+        /// always delete tasks. On an active task the creator or an administrator may remind or
+        /// cancel, and an assignee who did not create the request may approve or reject it. An
+        /// active task whose revision is gone can only be cancelled.
         /// </summary>
         private TaskUserActionType[] GetPossibleUserActions(TblTaskLifeCycleRequest task)
         {
             var result = new List<TaskUserActionType>();
-            const string assignmentGroupSupergurusGuid = "36a485a4-5620-4a58-889a-89a8b94b7793";
+            const string administratorsGroupGuid = "36a485a4-5620-4a58-889a-89a8b94b7793";
 
             if (task.TaskState == (int)TaskStateType.Approved)
             {
-                if (User.IsInGroup(assignmentGroupSupergurusGuid))
+                if (User.IsInGroup(administratorsGroupGuid))
                 {
                     result.Add(TaskUserActionType.DeleteTask);
                 }
@@ -734,13 +734,13 @@ namespace Melnotro.DxpAppServer.TasksService.Classes.CustomStrategies
                 }
                 else
                 {
-                    if (User.UserId == task.CreatedByGuid || User.IsInGroup(assignmentGroupSupergurusGuid))
+                    if (User.UserId == task.CreatedByGuid || User.IsInGroup(administratorsGroupGuid))
                     {
                         result.Add(TaskUserActionType.Remind);
                         result.Add(TaskUserActionType.CancelTask);
                     }
 
-                    if (User.IsInGroup(assignmentGroupSupergurusGuid))
+                    if (User.IsInGroup(administratorsGroupGuid))
                     {
                         result.Add(TaskUserActionType.DeleteTask);
                     }
@@ -753,14 +753,14 @@ namespace Melnotro.DxpAppServer.TasksService.Classes.CustomStrategies
             }
             else if (task.TaskState == (int)TaskStateType.Cancelled)
             {
-                if (User.IsInGroup(assignmentGroupSupergurusGuid))
+                if (User.IsInGroup(administratorsGroupGuid))
                 {
                     result.Add(TaskUserActionType.DeleteTask);
                 }
             }
             else if (task.TaskState == (int)TaskStateType.Rejected)
             {
-                if (User.IsInGroup(assignmentGroupSupergurusGuid))
+                if (User.IsInGroup(administratorsGroupGuid))
                 {
                     result.Add(TaskUserActionType.DeleteTask);
                 }
