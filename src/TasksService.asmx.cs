@@ -53,8 +53,8 @@ namespace Melnotro.DxpAppServer.TasksService {
         public TaskBase AddTask(string sessionId, TaskBase task) {
 
             TaskManager taskManager = new TaskManager(sessionId);
-            TaskBase task1 = taskManager.AddTask(task);
-            return task1;
+            TaskBase result = taskManager.AddTask(task);
+            return result;
         }
 
         [WebMethod]

@@ -58,7 +58,7 @@ namespace Melnotro.DxpAppServer.TasksService.Classes
 		/// Расширение для маппинга таблиц
 		/// </summary>
 		/// <param name="tblName">имя таблицы</param>
-		public static void MapTableExt<T>(this EntityTypeConfiguration<T> konfiguration, string tblName) where T : class
+		public static void MapTableExt<T>(this EntityTypeConfiguration<T> configuration, string tblName) where T : class
 		{
 			// The table mapping depends on the configured database type.
 			var dbType = AppsServerConfigWrapper.Instance.DbType;
@@ -66,9 +66,9 @@ namespace Melnotro.DxpAppServer.TasksService.Classes
 			// On Oracle the table is qualified with the schema of the database user, in upper
 			// case. Other databases use the default schema.
 			if (dbType == DatabaseType.ORACLE)
-				konfiguration.ToTable(tblName, AppsServerConfigWrapper.Instance.DbUserName.ToUpper());
+				configuration.ToTable(tblName, AppsServerConfigWrapper.Instance.DbUserName.ToUpper());
 			else
-				konfiguration.ToTable(tblName);
+				configuration.ToTable(tblName);
 		}
 
 		/// <summary>

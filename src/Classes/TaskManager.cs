@@ -595,11 +595,11 @@ namespace Melnotro.DxpAppServer.TasksService.Classes
             });
         }
 
-        protected void LogTaskAssignmentRule(TaskAssignmentRule rule, string additinalMessage)
+        protected void LogTaskAssignmentRule(TaskAssignmentRule rule, string additionalMessage)
         {
             var sb = new System.Text.StringBuilder();
 
-            sb.Append(string.Format("Assignment rule GUID='{0}' {1}", rule.Guid, additinalMessage));
+            sb.Append(string.Format("Assignment rule GUID='{0}' {1}", rule.Guid, additionalMessage));
             foreach (var a in rule.Appliences)
             {
                 sb.Append(string.Format("\n----Attribute: AttrName='{0}', AttrValue='{1}'", a.AttrName, a.AttrValue));
