@@ -384,9 +384,8 @@ namespace Melnotro.DxpAppServer.TasksService.Classes
             using (var context = GetDataContext())
             {
                 var guidsArray = guids.Split(new[] { ',' });
-                foreach (var t in guidsArray)
+                foreach (var guid in guidsArray)
                 {
-                    var guid = t;
                     var dbRule = context.TblTaskAssignmentRules.FirstOrDefault(m => m.Guid == guid);
                     if (dbRule != null)
                     {
@@ -682,9 +681,8 @@ namespace Melnotro.DxpAppServer.TasksService.Classes
             }
 
             var dbAppliences = dbRule.Appliences.ToList();
-            foreach (var bd in rule.Appliences)
+            foreach (var applience in rule.Appliences)
             {
-                var applience = bd;
                 if (dbAppliences.All(m => m.AttrName != applience.AttrName))
                 {
                     dbRule.Appliences.Add(new TblTaskAssignmentRuleApplience
@@ -697,9 +695,8 @@ namespace Melnotro.DxpAppServer.TasksService.Classes
                 }
             }
 
-            foreach (var apl in dbAppliences)
+            foreach (var applience in dbAppliences)
             {
-                var applience = apl;
                 if (rule.Appliences.All(m => m.AttrName != applience.AttrName))
                 {
                     context.TblTaskAssignmentRulesApplience.Attach(applience);
@@ -707,11 +704,10 @@ namespace Melnotro.DxpAppServer.TasksService.Classes
                 }
             }
 
-            foreach (var a in dbRule.Appliences)
+            foreach (var dbApp in dbRule.Appliences)
             {
-                var dbApp = a;
-                var a1 = rule.Appliences.FirstOrDefault(m => m.AttrName == dbApp.AttrName && m.AttrValue != dbApp.AttrValue);
-                if (a1 != null) dbApp.AttrValue = a1.AttrValue;
+                var ruleApplience = rule.Appliences.FirstOrDefault(m => m.AttrName == dbApp.AttrName && m.AttrValue != dbApp.AttrValue);
+                if (ruleApplience != null) dbApp.AttrValue = ruleApplience.AttrValue;
             }
 
             var dbGroups = dbRule.Groups.ToList();
@@ -736,9 +732,8 @@ namespace Melnotro.DxpAppServer.TasksService.Classes
                 }
             }
 
-            foreach (var dbg in dbGroups)
+            foreach (var dbGroup in dbGroups)
             {
-                var dbGroup = dbg;
                 if (rule.Groups.All(m => m.Guid != dbGroup.Guid))
                 {
                     context.TblTaskAssignmentRuleGroups.Attach(dbGroup);
@@ -746,9 +741,8 @@ namespace Melnotro.DxpAppServer.TasksService.Classes
                 }
             }
 
-            foreach (var g in dbRule.Groups)
+            foreach (var dbGroup in dbRule.Groups)
             {
-                var dbGroup = g;
                 var ruleGroup = rule.Groups.FirstOrDefault(m => m.Guid == dbGroup.Guid);
                 if (ruleGroup != null)
                 {
@@ -756,9 +750,8 @@ namespace Melnotro.DxpAppServer.TasksService.Classes
                     dbGroup.Sorting = ruleGroup.Sorting;
 
                     var groupedData = dbGroup.Data.ToList();
-                    foreach (var d in ruleGroup.Data)
+                    foreach (var data in ruleGroup.Data)
                     {
-                        var data = d;
                         if (!groupedData.Exists(m => m.UserGuid == data.Guid || m.GroupGuid == data.Guid))
                         {
                             dbGroup.Data.Add(new TblTaskAssignmentRuleGroupData
