@@ -49,12 +49,12 @@ namespace Melnotro.DxpAppServer.TasksService.Classes
 
                 // Sorting restarts at 0 for each base type: New gets 0 and 1, Finished gets 0, 1
                 // and 2.
-                context.TblTaskStates.Add(CreateState(((int)(TaskStateBaseType.New)), "New", 0, userId));
-                context.TblTaskStates.Add(CreateState(((int)(TaskStateBaseType.New)), "In Progress", 1, userId));
+                context.TblTaskStates.Add(CreateState((int)TaskStateBaseType.New, "New", 0, userId));
+                context.TblTaskStates.Add(CreateState((int)TaskStateBaseType.New, "In Progress", 1, userId));
 
-                context.TblTaskStates.Add(CreateState(((int)(TaskStateBaseType.Finished)), "Completed", 0, userId));
-                context.TblTaskStates.Add(CreateState(((int)(TaskStateBaseType.Finished)), "Rejected", 1, userId));
-                context.TblTaskStates.Add(CreateState(((int)(TaskStateBaseType.Finished)), "Cancelled", 2, userId));
+                context.TblTaskStates.Add(CreateState((int)TaskStateBaseType.Finished, "Completed", 0, userId));
+                context.TblTaskStates.Add(CreateState((int)TaskStateBaseType.Finished, "Rejected", 1, userId));
+                context.TblTaskStates.Add(CreateState((int)TaskStateBaseType.Finished, "Cancelled", 2, userId));
 
                 // All five states are saved in one SaveChanges call.
                 context.SaveChanges();
@@ -67,7 +67,7 @@ namespace Melnotro.DxpAppServer.TasksService.Classes
         /// </summary>
         public static PaginationResultOfUsers GetUsers(string username, string sessionId)
         {
-            var idsClient = new IDSClient(Melnotro.NetConfiguration.Classes.AppsServerConfigWrapper.Instance.IndetityServiceUrl)
+            var idsClient = new IDSClient(AppsServerConfigWrapper.Instance.IndetityServiceUrl)
             {
                 SessionID = sessionId
             };
@@ -156,8 +156,7 @@ namespace Melnotro.DxpAppServer.TasksService.Classes
         /// </summary>
         public static string GetTempStorageRoot()
         {
-            string dataFolderPath = Path.Combine(HttpContext.Current.Server.MapPath("~/Uploads/"));
-            return dataFolderPath;
+            return HttpContext.Current.Server.MapPath("~/Uploads/");
         }
     }
 }

@@ -275,7 +275,7 @@ namespace Melnotro.DxpAppServer.TasksService.Classes.CustomStrategies
 
 			// Object GUIDs are queried in chunks of 100 to keep each IN list bounded. For example,
 			// 250 GUIDs give three chunks of 100, 100 and 50, and the last count is 250 - 2*100.
-			for (int iteration = 0; iteration < Math.Ceiling(guidsList.Count / (double)100); iteration++)
+			for (int iteration = 0; iteration < Math.Ceiling(guidsList.Count / 100.0); iteration++)
 			{
 				var tempGuids = guidsList.GetRange(iteration * 100, (iteration * 100 + 100) > guidsList.Count ? guidsList.Count - iteration * 100 : 100);
 
@@ -315,7 +315,7 @@ namespace Melnotro.DxpAppServer.TasksService.Classes.CustomStrategies
 
 			var revisionsList = new List<VaultItemRevision>();
 
-			for (int iteration = 0; iteration < Math.Ceiling(guidsList.Count / (double)100); iteration++)
+			for (int iteration = 0; iteration < Math.Ceiling(guidsList.Count / 100.0); iteration++)
 			{
 				var tempGuids = guidsList.GetRange(iteration * 100, (iteration * 100 + 100) > guidsList.Count ? guidsList.Count - iteration * 100 : 100);
 

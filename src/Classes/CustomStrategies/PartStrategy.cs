@@ -615,11 +615,11 @@ namespace Melnotro.DxpAppServer.TasksService.Classes.CustomStrategies
         }
 
         /// <summary>
-        /// The first opened state is the one with StateType 0 and the lowest Sorting value.
+        /// The first opened state is the one with StateType New and the lowest Sorting value.
         /// </summary>
         private int GetFirstOpenedState()
         {
-            var tblTaskState = Context.TblTaskStates.Where(m => m.StateType == 0).OrderBy(m => m.Sorting).FirstOrDefault();
+            var tblTaskState = Context.TblTaskStates.Where(m => m.StateType == (int)TaskStateBaseType.New).OrderBy(m => m.Sorting).FirstOrDefault();
 
             if (tblTaskState == null)
             {

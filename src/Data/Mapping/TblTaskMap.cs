@@ -92,7 +92,7 @@ namespace Melnotro.DxpAppServer.TasksService.Data.Mapping
                 .HasColumnName("ID");
 
             // Table & Column Mapping
-            this.MapTableExt<TblTask>("TASK");
+            this.MapTableExt("TASK");
         }
     }
 }
