@@ -6,7 +6,6 @@ using Melnotro.Sdk.DxpAppServer;
 using Melnotro.VaultCommon;
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Web;
 using Melnotro.Sdk.DxpAppServer.IDSServiceProxy;
